@@ -16,7 +16,8 @@ internal static class FrameAutoDetect
         if (bands.Count == 0)
             return (img.Width, img.Height);
 
-        int frameH = bands[0].height;
+        // The height is the spacing of the bands, so a separator row is part of the frame above it.
+        int frameH = bands.Count > 1 ? bands[1].y - bands[0].y : bands[0].height;
 
         int frameW = FindFrameWidth(img, bands[0].y, bands[0].height);
 
