@@ -98,7 +98,7 @@ class Program
             string resolvedOutDir = outPath ?? input;
 
             // Resolve mod root once using the input directory itself
-            string? modRoot = FindModFolder(input) ?? input;
+            string? modRoot = FindModFolder(input);
 
             int success = 0, failed = 0;
             foreach (string png in pngFiles)
@@ -106,8 +106,9 @@ class Program
                 // A failing image is reported and counted, and the batch carries on.
                 try
                 {
-                    // When no mod folder is found, names are relative to the input folder itself.
-                    string rel = Path.GetRelativePath(modRoot, png);
+                    // When no mod folder is found, names are relative to the input folder itself
+                    // with --out; without it, ProcessFile names the map .uv.png beside the image.
+                    string rel = Path.GetRelativePath(modRoot ?? input, png);
                     string dotName = rel
                         .Replace(Path.DirectorySeparatorChar, '.')
                         .Replace('/', '.');
@@ -115,7 +116,7 @@ class Program
 
                     // --xml and --uv-src are not passed in folder mode, so each image locates its
                     // own.
-                    ProcessFile(png, null, outFile, null, fw, fh);
+                    ProcessFile(png, null, modRoot == null && outPath == null ? null : outFile, null, fw, fh);
                     success++;
                 }
                 catch (Exception ex)
