@@ -138,7 +138,7 @@ static class UVMapGenerator
             }
         }
 
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
         dst.SaveAsPng(outputPath);
     }
 
