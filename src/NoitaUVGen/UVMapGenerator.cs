@@ -49,9 +49,10 @@ static class UVMapGenerator
         {
             for (int x = 0; x < src.Width; x++)
             {
-                if (uvSrc != null)
+                // The guide image is indexed with the same coordinates as the sheet. Where it
+                // doesn't reach, the pixel is treated as with no guide.
+                if (uvSrc != null && x < uvSrc.Width && y < uvSrc.Height)
                 {
-                    // The guide image is indexed with the same coordinates as the sheet.
                     var usPix = uvSrc[x, y];
                     // Opaque white = explicit black in UV map
                     if (usPix.A > 0 && usPix.R == 255 && usPix.G == 255 && usPix.B == 255)
