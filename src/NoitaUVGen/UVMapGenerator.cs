@@ -219,10 +219,11 @@ static class UVMapGenerator
             // Frame 0 is the reference: each guide colour maps to its position there.
             if (!perFrame.TryGetValue(0, out var baseFramePixels)) continue;
 
-            // Each marker colour must appear only once in frame 0. A duplicate makes ToDictionary
-            // throw.
-            var srcLookup = baseFramePixels.ToDictionary(p => (p.r, p.g, p.b),
-                                                         p => (p.dstLx, p.dstLy));
+            // A colour that appears more than once in frame 0 has no single reference position,
+            // so it is left out and skipped like a colour that is not in frame 0.
+            var srcLookup = baseFramePixels.GroupBy(p => (p.r, p.g, p.b))
+                                           .Where(g => g.Count() == 1)
+                                           .ToDictionary(g => g.Key, g => (g.First().dstLx, g.First().dstLy));
 
             var frameMap = new Dictionary<int, List<ControlPoint>>();
             // Frame 0 is included too. Its markers get zero displacement, which pins them in

@@ -115,15 +115,18 @@ public class JobTests : IDisposable
     {
         string png = Sheet("s.png", 8, 4);
         Xml("s.xml", """<Sprite><RectAnimation pos_x="0" pos_y="0" frame_count="2" frame_width="4" frame_height="4"/></Sprite>""");
-        // White at (0,3); a red marker at (1,1) in frame 0 and at local (2,1) in frame 1.
+        // White at (0,3); a red marker at (1,1) in frame 0 and at local (2,1) in frame 1; a green
+        // one twice in frame 0, which has no single reference and is skipped.
         Sheet("s_uv_src.png", 8, 4, (x, y) =>
             (x, y) == (0, 3) ? new Rgba32(255, 255, 255, 255)
             : (x, y) == (1, 1) || (x, y) == (6, 1) ? new Rgba32(255, 0, 0, 255)
+            : (x, y) == (2, 3) || (x, y) == (3, 3) ? new Rgba32(0, 255, 0, 255)
             : Clear);
 
         Assert.Equal(0, Run(png).code);
         string uv = Path.Combine(dir, "s.uv.png");
         Assert.Equal(Clear, Pixel(uv, 0, 3));
+        Assert.Equal(Uv(191, 191), Pixel(uv, 3, 3));
         Assert.Equal(Uv(64, 64), Pixel(uv, 6, 1));    // reads frame 0's (1,1)
         Assert.Equal(Uv(128, 0), Pixel(uv, 7, 0));    // shifted by the same (1,0)
     }
