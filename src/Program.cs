@@ -41,6 +41,11 @@ class Program
         // Each option takes the following argument as its value, and the loop skips past it.
         for (int i = 1; i < args.Length; i++)
         {
+            if (i + 1 == args.Length && args[i] is "--xml" or "--out" or "--uv-src" or "--fw" or "--fh")
+            {
+                Console.Error.WriteLine($"Missing value for {args[i]}");
+                return 1;
+            }
             switch (args[i])
             {
                 case "--xml": xmlPath = args[++i]; break;
