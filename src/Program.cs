@@ -131,6 +131,7 @@ class Program
                 }
             }
             Console.WriteLine($"\nDone: {success} generated, {failed} failed.");
+            if (failed > 0) return 1;
         }
 
         return 0;

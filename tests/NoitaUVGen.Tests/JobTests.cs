@@ -154,7 +154,7 @@ public class JobTests : IDisposable
         Sheet("batch/x_uv_src.png", 8, 4);
 
         var (code, output) = Run(batch);
-        Assert.Equal(0, code);
+        Assert.Equal(1, code);
         Assert.Contains($"FAILED {Path.Combine(batch, "bad.png")}: Expected </RectAnimation>, found </Sprite>", output);
         Assert.Contains("Done: 1 generated, 1 failed.", output);   // the hotspot and guide images are skipped
         Assert.True(File.Exists(Path.Combine(batch, "s.uv.png")));
