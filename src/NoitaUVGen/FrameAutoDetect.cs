@@ -71,7 +71,7 @@ internal static class FrameAutoDetect
     /// </summary>
     private static int FindFrameWidth(Image<Rgba32> img, int bandY, int bandH)
     {
-        var frameW = new List<int>();
+        var runStarts = new List<int>();
         bool? wasEmpty = null;
 
         for (int x = 0; x < img.Width; x++)
@@ -81,16 +81,16 @@ internal static class FrameAutoDetect
             // start.
             if (empty && wasEmpty != true)
             {
-                frameW.Add(x);
+                runStarts.Add(x);
                 wasEmpty = true;
             }
             else if (!empty)
                 wasEmpty = false;
         }
 
-        if (frameW.Count >= 2)
+        if (runStarts.Count >= 2)
         {
-            var separations = frameW.Zip(frameW.Skip(1), (a, b) => b - a)
+            var separations = runStarts.Zip(runStarts.Skip(1), (a, b) => b - a)
                                   .Where(d => d > 1).ToList();
             if (separations.Count > 0)
                 return separations.Min();
