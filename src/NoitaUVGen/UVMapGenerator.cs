@@ -30,8 +30,7 @@ static class UVMapGenerator
         else if (regions == null || regions.Count == 0)
         {
             // Auto-detection runs only when there are no regions to read sizes from.
-            var (aw, ah) = FrameAutoDetect.Detect(src);
-            fw = aw; fh = ah;
+            (fw, fh) = FrameAutoDetect.Detect(src);
             Console.WriteLine($"  Auto-detected frame size: {fw}x{fh}");
         }
         else
@@ -96,9 +95,7 @@ static class UVMapGenerator
                 {
                     rfw = reg.UVWidth;
                     rfh = reg.UVHeight;
-                    var (lp, ly) = reg.LocalPos(x, y);
-                    base_lx = lp;
-                    base_ly = ly;
+                    (base_lx, base_ly) = reg.LocalPos(x, y);
 
                     // Apply displacement from control points for this region + frame
                     if (regionIdx >= 0 && warpData.TryGetValue(regionIdx, out var rfData))
